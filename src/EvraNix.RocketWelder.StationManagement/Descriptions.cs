@@ -10,6 +10,11 @@ public readonly record struct Travel(double MinMm, double MaxMm)
 }
 
 /// <summary>
+/// The robot arm.
+/// </summary>
+public sealed record RobotDescription(string Name, string DeviceType) : IDeviceDescription;
+
+/// <summary>
 /// The track axis: its travel envelope plus the speed and tolerance it moves with.
 /// </summary>
 public sealed record TrackDescription(

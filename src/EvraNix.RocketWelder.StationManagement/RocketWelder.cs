@@ -100,7 +100,7 @@ public sealed class RocketWelder
     /// <paramref name="when"/>. Each "ready" is a <b>named product predicate</b>.
     /// </summary>
     public Task Ready(Func<RwReadiness, bool> when, TimeSpan? timeout = null) =>
-        Wait.Until(desc: "rw2 ready", max: timeout ?? TimeSpan.FromMinutes(2), check: async () =>
+        Wait.Until(what: "rw2 ready", timeout: timeout ?? TimeSpan.FromMinutes(2), check: async () =>
         {
             var r = new RwReadiness(
                 await Devices.List(),

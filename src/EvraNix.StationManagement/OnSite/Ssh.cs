@@ -79,7 +79,7 @@ internal sealed class Ssh(string target)
     }
 
     /// <summary>One way every ssh/rsync here runs a command: capture, never inherit.</summary>
-    static async Task<CliResult> Execute(string executable, IEnumerable<string> args)
+    internal static async Task<CliResult> Execute(string executable, IEnumerable<string> args)
     {
         var startInfo = new ProcessStartInfo(executable)
         {
