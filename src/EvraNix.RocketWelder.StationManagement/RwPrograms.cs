@@ -143,6 +143,29 @@ public sealed class RwPrograms(RocketWelder rw)
         return id;
     }
 
+    /// <summary>
+    /// Starts a run of the program, and hands it back once the station's history holds a
+    /// <c>ProgramExecutionStarted</c> that was not there before.
+    /// </summary>
+    public async Task<RunHandle> Run(string programName)
+    {
+        var program = await Find(programName)
+                      ?? throw new InvalidOperationException($"rw2 knows no program '{programName}', so it cannot run it");
+        var before = await rw.Stream.StartedRuns(program.Id);
+        await rw.Api.Programs.StartAsync(program.Id);
+
+        var run = Guid.Empty;
+        await Wait.Until(
+            $"a run of '{programName}' started",
+            Projection,
+            async () => (run = (await rw.Stream.StartedRuns(program.Id)).FirstOrDefault(r => !before.Contains(r))) == Guid.Empty
+                ? "no new ProgramExecutionStarted yet" : null,
+            ProjectionPoll);
+
+        Log.Step($"program '{programName}' running: run {run}");
+        return new RunHandle(rw, program.Id, programName, run);
+    }
+
     /// <summary>Compiles everything in the repository. Throws when it does not.</summary>
     public async Task<CompileResult> Compile(Guid repository)
     {
