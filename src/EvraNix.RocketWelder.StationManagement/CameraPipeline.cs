@@ -7,7 +7,7 @@ namespace EvraNix.RocketWelder.StationManagement;
 public static class CameraPipeline
 {
     /// <summary>The one entry of a <c>.gpipe</c> archive: the pipeline's name and its gst-launch line.</summary>
-    public const string Entry = "pipeline.json";
+    private const string Entry = "pipeline.json";
 
     /// <summary>
     /// A <c>.gpipe</c> archive whose gst-launch line reads the MJPEG preview and serves its JPEG frames

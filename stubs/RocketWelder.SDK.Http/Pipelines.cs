@@ -16,8 +16,8 @@ public sealed class PipelinesClient(HttpClient http)
     /// <summary>The pipeline; null when rw2 does not know it.</summary>
     public async Task<PipelineInfo?> GetAsync(Guid id)
     {
-        var response = await http.GetAsync($"/api/pipelines/{id}");
-        return response.StatusCode == HttpStatusCode.NotFound ? null : await Task.FromResult(response).Read<PipelineInfo>();
+        try { return await http.GetAsync($"/api/pipelines/{id}").Read<PipelineInfo>(); }
+        catch (HttpRequestException e) when (e.StatusCode == HttpStatusCode.NotFound) { return null; }
     }
 
     public Task StartAsync(Guid id) => http.PostAsync($"/api/pipelines/{id}/start", null).Checked();

@@ -42,6 +42,7 @@ List<Pipeline> Pipelines() { lock (gate) return Load(pipelinesFile, new List<Pip
 List<Repository> Repositories() { lock (gate) return [.. Directory.GetFiles(repositories, "*.json").Select(f => Load<Repository>(f, null!))]; }
 void SaveRepository(Repository repository) => Save(Path.Combine(repositories, $"{repository.Id}.json"), repository);
 Repository? Holding(Guid program) => Repositories().FirstOrDefault(r => r.Programs.Any(p => p.Id == program));
+StoredProgram? ProgramOf(Guid id) => Repositories().SelectMany(r => r.Programs).FirstOrDefault(p => p.Id == id);
 
 PipelineState StateOf(Guid id) => !runs.TryGetValue(id, out var run) ? PipelineState.Stopped
     : run.Process.HasExited ? (run.Stopping ? PipelineState.Stopped : PipelineState.Failed)
@@ -243,7 +244,7 @@ app.MapPut("/api/programs/{id:guid}/steps", (Guid id, List<ProgramStep> steps) =
 // A program opens when every device its steps use is in the roster.
 app.MapGet("/api/programs/{id:guid}/tree", (Guid id) =>
 {
-    if (Holding(id)?.Programs.Single(p => p.Id == id) is not { } program) return Refuse(404, $"rw2 has no program {id}");
+    if (ProgramOf(id) is not { } program) return Refuse(404, $"rw2 has no program {id}");
     var roster = Devices().Select(d => d.Name).ToHashSet();
     var missing = program.Steps.Select((step, i) => (step, i)).Where(s => !roster.Contains(s.step.Device))
         .Select(s => $"step {s.i + 1} ({s.step.Action}) uses device '{s.step.Device}', which is not in rw2's roster").ToList();
@@ -256,7 +257,7 @@ app.MapGet("/api/programs/{id:guid}/status", (Guid id) => ran.ContainsKey(id)
 
 app.MapPost("/api/programs/{id:guid}/execute", async (Guid id) =>
 {
-    if (Holding(id)?.Programs.Single(p => p.Id == id) is not { } program) return Refuse(404, $"rw2 has no program {id}");
+    if (ProgramOf(id) is not { } program) return Refuse(404, $"rw2 has no program {id}");
     if (!program.Compiled) return Refuse(409, $"program '{program.Name}' is not compiled");
     var cancel = new CancellationTokenSource();
     if (!executing.TryAdd(id, cancel)) return Refuse(409, $"program '{program.Name}' is already executing");
