@@ -10,6 +10,7 @@ namespace EvraNix.StationManagement;
 public sealed class StationHost(string name) : IAsyncDisposable
 {
     private readonly List<string> _containers = [];
+    private bool _networked;
 
     public string Name => name;
 
@@ -18,7 +19,11 @@ public sealed class StationHost(string name) : IAsyncDisposable
 
     public async Task<Container> Container(ContainerSpec spec)
     {
-        if (_containers.Count == 0) await Docker($"create network {name}", "network", "create", name);
+        if (!_networked)
+        {
+            await Docker($"create network {name}", "network", "create", name);
+            _networked = true;
+        }
 
         var container = $"{name}-{spec.Piece}";
         List<string> args = ["run", "-d", "--name", container, "--network", name];
@@ -46,10 +51,11 @@ public sealed class StationHost(string name) : IAsyncDisposable
 
     public async ValueTask DisposeAsync()
     {
-        if (_containers.Count == 0) return;
-        await Docker($"remove {name}'s containers", ["rm", "-f", .. _containers]);
+        if (!_networked) return;
+        if (_containers.Count > 0) await Docker($"remove {name}'s containers", ["rm", "-f", .. _containers]);
         await Docker($"remove network {name}", "network", "rm", name);
         _containers.Clear();
+        _networked = false;
     }
 
     private static async Task<string> Docker(string what, params string[] args)

@@ -18,6 +18,13 @@ public class LifecycleTests(Rw2Fixture fx)
         Assert.True((await Rw.Http.GetAsync("/")).IsSuccessStatusCode);
         Assert.Equal(new Endpoint("localhost", Rw.Container.Published[5001]), Rw.Sink(5001));
         Assert.StartsWith("sink port 6000 is not published", Assert.Throws<InvalidOperationException>(() => Rw.Sink(6000)).Message);
+
+        // A host whose first piece could not run leaves no network behind to refuse the next host of its name.
+        var name = $"f{Guid.NewGuid():N}"[..9];
+        await using (var failed = new StationHost(name))
+            await Assert.ThrowsAsync<InvalidOperationException>(() => failed.Container(new ContainerSpec("store", "no-such-image")));
+        await using var again = new StationHost(name);
+        await KurrentDb.Start(again);
     }
 
     [Fact]
