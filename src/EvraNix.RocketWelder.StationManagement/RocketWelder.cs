@@ -35,7 +35,7 @@ public sealed class RocketWelder
 
         // The SDK reaches the station through the container endpoint at the
         // web port (9001).
-        At = container.EndpointFor(9001, Consumer.Testing);
+        At = container.EndpointFor(RocketWelderHosting.NativePort, Consumer.Testing);
         Http = new HttpClient { BaseAddress = At.Http, Timeout = TimeSpan.FromMinutes(3) };
         Api = new global::RocketWelder.SDK.Http.RocketWelderClient(Http);
         Stream = new ProgramExecutionStream(store);

@@ -32,7 +32,7 @@ internal sealed class ProgramExecutionStream
     /// </remarks>
     public ProgramExecutionStream(KurrentDb store)
     {
-        var http = store.Container.EndpointFor(2113, Consumer.Testing).Http;
+        var http = store.Container.EndpointFor(KurrentDb.Port, Consumer.Testing).Http;
         _http = new HttpClient { BaseAddress = http, Timeout = TimeSpan.FromSeconds(15) };
 
         var user = new Uri(store.ConnectionString(Consumer.Testing, "esdb")).UserInfo;
