@@ -103,7 +103,7 @@ public sealed class StationDescription
     {
         if (_devices.FirstOrDefault(d => d.Name == name) is not T typed)
             throw new KeyNotFoundException(
-                $"station '{Name}' describes no {typeof(T).Name.Replace("Description", "")!.ToLowerInvariant()} named '{name}'. " +
+                $"station '{Name}' describes no {typeof(T).Name.Replace("Description", "").ToLowerInvariant()} named '{name}'. " +
                 $"It describes: {string.Join(", ", _devices.Select(d => $"{d.Name} ({d.DeviceType})"))}");
         return typed;
     }

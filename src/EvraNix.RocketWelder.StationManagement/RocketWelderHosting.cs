@@ -52,7 +52,7 @@ public static class RocketWelderHosting
         int? uiPort = null, SinkPublishing publishSinks = SinkPublishing.Fixed,
         IReadOnlyDictionary<int, int>? sinkHostPorts = null)
     {
-        var spec = new ContainerSpec(Piece, $"{DefaultRegistry}:{version}")
+        return new ContainerSpec(Piece, $"{DefaultRegistry}:{version}")
         {
             Env = With(env, With(PreviewPublishedPorts(sinkPorts, publishSinks, sinkHostPorts), new()
             {
@@ -80,7 +80,6 @@ public static class RocketWelderHosting
                     : sinkPorts?.Select(p => (p, SinkHostPort(p, sinkHostPorts))) ?? Array.Empty<(int, int)>())
                 .ToArray(),
         };
-        return spec;
     }
 
     // What a sink is published as on the HOST: the mapped port when one is named, otherwise the sink's own.

@@ -30,8 +30,8 @@ public sealed class RwCameras
     // The same steps against an EXISTING node: evict it FIRST, under its own name, then Ensure's create.
     public async Task<DeviceRef> Replace(CameraRegistration camera, TimeSpan? timeout = null)
     {
-        var hadConfiguration = await rw.Devices.Evict(camera.Device.Name, camera.Device.DeviceType, timeout);
-        return await Ensure(camera with { Device = RwDevices.Replacing(camera.Device, hadConfiguration) }, timeout);
+        var replaced = await rw.Devices.Evict(camera.Device.Name, camera.Device.DeviceType, timeout);
+        return await Ensure(camera with { Device = RwDevices.Replacing(camera.Device, replaced) }, timeout);
     }
 
     public async Task SeedHandEye(DeviceRef camera, DeviceRef robot, Calibration calibration)

@@ -167,11 +167,10 @@ public sealed class RwDevices
             return registration;
         }
 
-        var replacing = (T)((DeviceRegistration)registration with
+        return (T)((DeviceRegistration)registration with
         {
             Match = registration.Match with { By = $"the station's {replacedType} replaced by {registration.DeviceType}" }
         });
-        return replacing;
     }
 
     /// <summary>

@@ -26,7 +26,7 @@ public static class PluginManifest
     {
         var doc = new JsonObject
         {
-            ["Plugins"] = new JsonArray(manifest.Select(e => (JsonNode)new JsonObject
+            ["Plugins"] = new JsonArray(manifest.Select(e => new JsonObject
                 { ["Id"] = e.Id, ["Version"] = e.Version }).ToArray())
         };
         return doc.ToJsonString(new JsonSerializerOptions { WriteIndented = true });
