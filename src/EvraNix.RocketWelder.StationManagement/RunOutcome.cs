@@ -13,7 +13,7 @@ public sealed record RunOutcome(string Type, string Error)
     /// <summary>
     /// "it failed: &lt;Error&gt;" for ProgramExecutionFailed, otherwise "it ended as &lt;Type&gt;".
     /// </summary>
-    public override string ToString() => Type == "ProgramExecutionFailed"
+    public override string ToString() => Type == ProgramExecutionStream.Failed
         ? $"it failed: {Error}"
         : $"it ended as {Type}";
 }

@@ -216,7 +216,7 @@ public sealed class RunHandle(RocketWelder rw, Guid programId, string programNam
     public async Task ShouldFinishWithin(TimeSpan budget)
     {
         var outcome = await Settled(budget);
-        if (outcome.Type != "ProgramExecutionFinished")
+        if (outcome.Type != ProgramExecutionStream.Finished)
             throw new InvalidOperationException(
                 $"program '{programName}' should have finished within {budget.TotalSeconds:0.#} s, but {outcome}");
     }
@@ -228,7 +228,7 @@ public sealed class RunHandle(RocketWelder rw, Guid programId, string programNam
     public async Task ShouldFailWithin(TimeSpan budget, string saying)
     {
         var outcome = await Settled(budget);
-        if (outcome.Type != "ProgramExecutionFailed")
+        if (outcome.Type != ProgramExecutionStream.Failed)
             throw new InvalidOperationException(
                 $"program '{programName}' should have failed within {budget.TotalSeconds:0.#} s, but {outcome}");
 

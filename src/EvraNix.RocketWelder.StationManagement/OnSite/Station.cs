@@ -65,7 +65,7 @@ public sealed partial class Station
     public AbsolutePath WorkDir { get; }
 
     public Rw2Snapshot SnapshotDir => new(WorkDir);
-    string ClaimFile => WorkDir + "claim.json";
+    string ClaimFile => WorkDir + ClaimRecord.FileName;
 
     public ClaimRecord? Claimed => File.Exists(ClaimFile)
         ? JsonSerializer.Deserialize<ClaimRecord>(File.ReadAllText(ClaimFile))
@@ -147,7 +147,7 @@ public sealed partial class Station
     public async Task<Rw2Snapshot> Snapshot()
     {
         var snapshot = SnapshotDir;
-        var info = WorkDir + "snapshot.json";
+        var info = WorkDir + Rw2Snapshot.InfoFile;
         // A snapshot either completes — this call returns — or there is no snapshot. A copy that
         // died halfway must not be mistaken for one taken from the station.
         if (File.Exists(info))
@@ -161,14 +161,14 @@ public sealed partial class Station
         var archive = $"{BackupsDir}/{BackupArchiveNamed(await _ssh.RunOrThrow("back up the event store", $"sudo -n {BackupScript} 2>&1"))}";
 
         // The snapshot holds only the newest backup.
-        var backupDir = WorkDir + "eventstore";
+        var backupDir = WorkDir + Rw2Snapshot.EventStoreDir;
         if (Directory.Exists(backupDir))
         {
             Directory.Delete(backupDir, recursive: true);
         }
         await _ssh.RsyncFrom("the event store backup", archive, backupDir);
 
-        foreach (var folder in new[] { "repositories", "calibration", "plugins" })
+        foreach (var folder in new[] { Rw2Snapshot.RepositoriesDir, Rw2Snapshot.CalibrationDir, Rw2Snapshot.PluginsDir })
         {
             Log.Step($"{Id}: copying {folder}/");
             await _ssh.RsyncFrom(folder, $"{AppData}/{folder}/", WorkDir + folder, NeverCopied, delete: true);
@@ -280,7 +280,7 @@ public sealed partial class Station
     /// <returns>false when nothing was recorded — the snapshot cannot name the programs rw2 has.</returns>
     internal static bool RecordPrograms(Rw2Snapshot snapshot, IReadOnlyList<ProgramOpening>? programs)
     {
-        var file = snapshot.Root + "programs.json";
+        var file = snapshot.Root + Rw2Snapshot.ProgramsFile;
         if (programs is null)
         {
             if (File.Exists(file))
