@@ -1,6 +1,9 @@
 using EvraNix.StationManagement;
 using EvraNix.StationManagement.KurrentDb;
 using EvraNix.StationManagement.Matching;
+using RocketWelder.SDK.Http;
+using RocketWelder.SDK.Http.Pipelines;
+using RocketWelder.SDK.Http.Programs;
 
 namespace EvraNix.RocketWelder.StationManagement;
 
@@ -37,7 +40,7 @@ public sealed class RocketWelder
         // web port (9001).
         At = container.EndpointFor(RocketWelderHosting.NativePort, Consumer.Testing);
         Http = new HttpClient { BaseAddress = At.Http, Timeout = TimeSpan.FromMinutes(3) };
-        Api = new global::RocketWelder.SDK.Http.RocketWelderClient(Http);
+        Api = new RocketWelderClient(Http);
         Stream = new ProgramExecutionStream(store);
 
         Devices = new RwDevices(Http, host.Differences);
@@ -93,7 +96,7 @@ public sealed class RocketWelder
     /// rw2's <b>typed HTTP API</b> at the container's endpoint — the station's
     /// live reader for pipelines and programs.
     /// </summary>
-    public global::RocketWelder.SDK.Http.IRocketWelderClient Api { get; }
+    public IRocketWelderClient Api { get; }
 
     /// <summary>
     /// Waits until the station's devices, pipelines and programs satisfy
@@ -116,15 +119,15 @@ public sealed class RocketWelder
 /// </summary>
 public sealed record RwReadiness(
     IReadOnlyList<RwDevice> Devices,
-    IReadOnlyList<global::RocketWelder.SDK.Http.Pipelines.PipelineInfo> Pipelines,
-    IReadOnlyList<global::RocketWelder.SDK.Http.Programs.ProgramInfo> Programs)
+    IReadOnlyList<PipelineInfo> Pipelines,
+    IReadOnlyList<ProgramInfo> Programs)
 {
     public bool AllDevicesConnected =>
         Devices.Count > 0 && Devices.All(d => d.IsConnected);
 
     public bool IsStreaming(string cameraName) =>
         Devices.Any(d => d.Name == cameraName && d.IsConnected) &&
-        Pipelines.Any(p => p.State == global::RocketWelder.SDK.Http.Pipelines.PipelineState.Running);
+        Pipelines.Any(p => p.State == PipelineState.Running);
 
     public bool CanRun(string programName) =>
         Programs.Any(p => p.Name == programName && p.IsReady);

@@ -10,6 +10,8 @@ using System.Threading;
 using System.Threading.Tasks;
 using EvraNix.FileSystem;
 using RocketWelder.SDK.Http;
+using RocketWelder.SDK.Http.Pipelines;
+using RocketWelder.SDK.Http.Programs;
 using Log = EvraNix.StationManagement.Log;
 using Wait = EvraNix.StationManagement.Wait;
 
@@ -53,7 +55,7 @@ public sealed partial class Station
         WorkDir = (workRoot ?? DefaultWorkRoot) + id;
         Http = new Uri($"http://{Host}/");
         _http = new HttpClient { BaseAddress = Http, Timeout = TimeSpan.FromSeconds(15) };
-        _api = new global::RocketWelder.SDK.Http.RocketWelderClient(_http);
+        _api = new RocketWelderClient(_http);
     }
 
     public string Id { get; }
@@ -108,7 +110,7 @@ public sealed partial class Station
         // What the station reports as Running, written down BEFORE it is stopped: this is the list
         // the release starts from. A station that cannot list its pipelines gives no list, and
         // "no list" must mean "the API failed", never "nothing was running".
-        IReadOnlyList<global::RocketWelder.SDK.Http.Pipelines.PipelineInfo> running;
+        IReadOnlyList<PipelineInfo> running;
         try { running = await _api.Pipelines.ListAsync(); }
         catch (Exception e)
         {
@@ -120,7 +122,7 @@ public sealed partial class Station
             Id,
             DateTimeOffset.Now,
             devices.Select(d => new ClaimedDevice(d.Id, d.Name, d.InterfaceType, d.Status)).ToList(),
-            running.Where(p => p.State == global::RocketWelder.SDK.Http.Pipelines.PipelineState.Running)
+            running.Where(p => p.State == PipelineState.Running)
                    .Select(p => new ClaimedPipeline(p.Id, p.Name)).ToList())
         {
             // Remembered HERE, while rw2 still answers: the station is about to stop serving.
@@ -242,7 +244,7 @@ public sealed partial class Station
                 await Wait.Until($"pipeline '{pipeline.Name}' stopped", TimeSpan.FromSeconds(60), async () =>
                 {
                     var p = await _api.Pipelines.GetAsync(pipeline.Id);
-                    return p?.State == global::RocketWelder.SDK.Http.Pipelines.PipelineState.Running ? "still running" : null;
+                    return p?.State == PipelineState.Running ? "still running" : null;
                 });
                 await StartPipeline(pipeline);
             }
@@ -343,7 +345,7 @@ public sealed partial class Station
     async Task StartPipeline(ClaimedPipeline pipeline)
     {
         var running = await _api.Pipelines.GetAsync(pipeline.Id);
-        if (running?.State != global::RocketWelder.SDK.Http.Pipelines.PipelineState.Running)
+        if (running?.State != PipelineState.Running)
         {
             await _api.Pipelines.StartAsync(pipeline.Id);
         }
@@ -354,11 +356,11 @@ public sealed partial class Station
             async () =>
             {
                 var state = (await _api.Pipelines.GetAsync(pipeline.Id))?.State ?? default;
-                if (state == global::RocketWelder.SDK.Http.Pipelines.PipelineState.Failed)
+                if (state == PipelineState.Failed)
                 {
                     throw new PipelineFailed($"{Id}: pipeline '{pipeline.Name}' reads Failed after its start");
                 }
-                return state == global::RocketWelder.SDK.Http.Pipelines.PipelineState.Running
+                return state == PipelineState.Running
                     ? null
                     : state.ToString();
             });
@@ -370,10 +372,10 @@ public sealed partial class Station
         foreach (var program in await _api.Programs.ListAsync())
         {
             // A program the station has no status for is not running.
-            global::RocketWelder.SDK.Http.Programs.ProgramExecutionState? state;
+            ProgramExecutionState? state;
             try { state = (await _api.Programs.GetStatusAsync(program.Id))?.State; }
             catch (HttpRequestException e) when (e.StatusCode == HttpStatusCode.NotFound) { state = null; }
-            if (state == global::RocketWelder.SDK.Http.Programs.ProgramExecutionState.Executing)
+            if (state == ProgramExecutionState.Executing)
             {
                 running.Add(program.Name);
             }
