@@ -70,7 +70,7 @@ public static class RocketWelderHosting
                 ["Devices__SimulatorTrack__Enabled"] = simulatorTrack ? "true" : "false",
             })),
             Mounts = new List<(string, string)>(
-                build == null ? System.Array.Empty<(string, string)>() : new[] { (build, "/app") })
+                build == null ? Array.Empty<(string, string)>() : new[] { (build, "/app") })
                 .Concat(SnapshotMounts(snapshot)).ToArray(),
             Publish = [..(uiPort.HasValue ? Array.Empty<int>() : new[] { NativePort }),
                 ..(publishSinks == SinkPublishing.EnginePicked ? sinkPorts ?? Array.Empty<int>() : Array.Empty<int>())],

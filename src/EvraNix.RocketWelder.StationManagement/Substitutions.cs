@@ -1,3 +1,4 @@
+using System.Linq.Expressions;
 using EvraNix.StationManagement;
 using EvraNix.StationManagement.Matching;
 
@@ -67,7 +68,7 @@ public static class Substitutions
     /// </summary>
     public static DeviceRegistration<TrackDescription> Keeping(
         this DeviceRegistration<TrackDescription> registration,
-        params System.Linq.Expressions.Expression<Func<TrackDescription, object?>>[] values)
+        params Expression<Func<TrackDescription, object?>>[] values)
     {
         var properties = new Dictionary<string, string>(registration.Properties);
         var kept = new List<string>(registration.Match.Kept);
@@ -120,12 +121,12 @@ public static class Substitutions
     /// <summary>
     /// The name of the description property a selector such as <c>x =&gt; x.Travel</c> reads.
     /// </summary>
-    internal static string MemberName<T>(System.Linq.Expressions.Expression<Func<T, object?>> selector) =>
-        selector.Body is System.Linq.Expressions.MemberExpression m ? m.Member.Name
-        : selector.Body is System.Linq.Expressions.UnaryExpression
+    internal static string MemberName<T>(Expression<Func<T, object?>> selector) =>
+        selector.Body is MemberExpression m ? m.Member.Name
+        : selector.Body is UnaryExpression
             {
-                NodeType: System.Linq.Expressions.ExpressionType.Convert,
-                Operand: System.Linq.Expressions.MemberExpression u,
+                NodeType: ExpressionType.Convert,
+                Operand: MemberExpression u,
             }
             ? u.Member.Name
             : throw new ArgumentException(
